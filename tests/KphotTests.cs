@@ -1,0 +1,125 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+// Each test starts the built program (kphot.dll, copied beside the tests) in a temporary folder.
+public class KphotTests {
+    readonly string dir = Directory.CreateTempSubdirectory("kphot").FullName;
+
+    (int code, string stdout, string stderr) Run(params string[] args) {
+        var psi = new ProcessStartInfo("dotnet") {
+            WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true
+        };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "kphot.dll"));
+        foreach (var arg in args) psi.ArgumentList.Add(arg);
+        using var p = Process.Start(psi);
+        var stderr = p.StandardError.ReadToEndAsync();
+        var stdout = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return (p.ExitCode, stdout, stderr.Result);
+    }
+
+    // An observation file whose line 8 holds the data.
+    void WriteObservation(string dataLine) =>
+        File.WriteAllText(Path.Combine(dir, "kp.txt"), "1\n2\n3\n4\n5\n6\n7\n" + dataLine + "\n");
+
+    string LastLine(string file) => File.ReadAllLines(Path.Combine(dir, file)).Last();
+
+    static double Afp(double r, double delta, double t, double m) =>
+        0.8911 * 4.971e8 * r * r * delta / (t * Math.Pow(10, 0.4 * m));
+
+    static double[] PrintedAfp(string stdout) =>
+        stdout.Trim().Substring("Afp(10,20,30)=".Length).Split(' ').Select(double.Parse).ToArray();
+
+    const string Neowise = "C/2020 F3     12.07.2020 18:30    ";
+
+    [Fact]
+    public void HelpScreensInEnglishAndGerman() {
+        var (code, _, stderr) = Run("-h");
+        Assert.Equal(255, code);
+        Assert.Contains("Usage: kphot [options] [-i input] [-o output]", stderr);
+
+        (code, _, stderr) = Run("-H");
+        Assert.Equal(255, code);
+        Assert.Contains("Benutzung: kphot [optionen] [-i input] [-o output]", stderr);
+    }
+
+    [Fact]
+    public void FitAppendsM0AndComaToTheOutputFile() {
+        WriteObservation(Neowise + "9.37 8.78 8.50 8.33 8.23 8.16");
+        File.WriteAllText(Path.Combine(dir, "out.txt"), "earlier line\n");
+
+        var (code, _, _) = Run("-i", "kp.txt", "-o", "out.txt", "-T", "MC 20.0R 5", "-B", "ABC02");
+
+        Assert.Equal(0, code);
+        var lines = File.ReadAllLines(Path.Combine(dir, "out.txt"));
+        Assert.Equal(new[] { "earlier line" }, lines.Take(1));
+        var line = lines[1];
+        Assert.StartsWith("   2020F3  2020 07 12.77  Z 08.0 MC 20.0R 5      ", line);
+        Assert.InRange(double.Parse(line.Substring(49, 5), CultureInfo.InvariantCulture), 0.95, 1.05);
+        Assert.EndsWith("                     ABC02             (calculated)", line);
+    }
+
+    [Fact]
+    public void AfpFromGivenDistances() {
+        WriteObservation(Neowise + "6.94 6.34 6.05 5.87 5.76 5.69");
+
+        var (code, stdout, _) = Run("-i", "kp.txt", "-o", "out.txt", "-D", "0.8", "-R", "0.6");
+
+        Assert.Equal(0, code);
+        var afp = PrintedAfp(stdout);
+        double[] expected = { Afp(0.6, 0.8, 10, 6.94), Afp(0.6, 0.8, 20, 6.34), Afp(0.6, 0.8, 30, 6.05) };
+        for (int i = 0; i < 3; i++) Assert.Equal(expected[i], afp[i], expected[i] * 1e-9);
+        Assert.EndsWith("         Afρ=" + expected[0].ToString("0", CultureInfo.InvariantCulture) + " cm", LastLine("out.txt"));
+    }
+
+    [Fact]
+    public void InfiniteApertureModeConvertsIcqLinesUpToTheFirstEmptyLine() {
+        string icq = ("   2020F3  2020 07 12.77  Z  5.5 MC 30.5T 6".PadRight(75) + "XYZ").PadRight(87) + "120.0   ";
+        File.WriteAllText(Path.Combine(dir, "icq.txt"), icq + "\n\n" + icq + "\n");
+
+        var (code, _, _) = Run("-8", "-i", "icq.txt", "-o", "out.txt");
+
+        Assert.Equal(0, code);
+        Assert.Equal(new[] { "   2020F3  2020 07 12.77  Z 05.5 MC 30.5T 6       infi                     XYZ               (infinit.Apertur)" },
+            File.ReadAllLines(Path.Combine(dir, "out.txt")));
+    }
+
+    [Fact]
+    public void ErrorsEndWithMessageAndExitCode() {
+        var (code, _, stderr) = Run("-i", "missing.txt");
+        Assert.Equal(255, code);
+        Assert.Equal("Hmm...Missing input file. Helpscreen: -h.", stderr.Trim());
+
+        File.WriteAllText(Path.Combine(dir, "icq.txt"), "   2020F3  2020 07 12.77  Z  5.5 MC 30.5T 6\n");
+        (code, _, stderr) = Run("-8", "-i", "icq.txt", "-o", "out.txt");
+        Assert.Equal(255, code);
+        Assert.StartsWith("Hmm...Line too short: ", stderr);
+    }
+
+    [Fact]
+    public void DataLineOptionShortDesignationAndDefaultOutput() {
+        // -m picks line 2, -n reads four values, and without -o the line is appended to the input.
+        File.WriteAllText(Path.Combine(dir, "kp.txt"), "header\n12P           21.04.2024 20:00    9.37 8.78 8.50 8.33\n");
+
+        var (code, _, _) = Run("-i", "kp.txt", "-m", "2", "-n", "4");
+
+        Assert.Equal(0, code);
+        Assert.StartsWith(" 12        2024 04 21.83  Z 08.0 MC 30.5T 6      ", LastLine("kp.txt"));
+    }
+
+    [Fact]
+    public void BestComaAtTheEdgeOfTheSearchGivesNoMagnitude() {
+        // Made from the model with the largest B searched: the coma outgrows the apertures.
+        WriteObservation(Neowise + "13.091 12.344 11.908 11.601 11.364 11.150");
+
+        var (code, _, stderr) = Run("-i", "kp.txt", "-o", "out.txt");
+
+        Assert.Equal(0, code);
+        Assert.Contains("Oh...Range of apertures too small, no result for m1.", stderr);
+        Assert.StartsWith("   2020F3  2020 07 12.77  Z      MC 30.5T 6      ", LastLine("out.txt"));
+    }
+}

@@ -122,4 +122,42 @@ public class KphotTests {
         Assert.Contains("Oh...Range of apertures too small, no result for m1.", stderr);
         Assert.StartsWith("   2020F3  2020 07 12.77  Z      MC 30.5T 6      ", LastLine("out.txt"));
     }
+
+    const string NeowiseElements = "3.6788 7 2020 2459034.1788 0.294695 0.999175 128.9375 37.2786 61.0099";
+
+    [Fact]
+    public void AfpFromOrbitInCometsDat() {
+        File.WriteAllText(Path.Combine(dir, "comets.dat"), "NEOWISE (C/2020 F3)".PadRight(43) + NeowiseElements + "\n");
+        WriteObservation(Neowise + "6.94 6.34 6.05 5.87 5.76 5.69");
+
+        var (code, stdout, _) = Run("-i", "kp.txt", "-o", "out.txt", "-g", "comets.dat");
+
+        Assert.Equal(0, code);
+        double expected = Afp(0.4058, 0.845, 10, 6.94);
+        Assert.Equal(expected, PrintedAfp(stdout)[0], expected * 0.01);
+        Assert.Contains("Afρ=", LastLine("out.txt"));
+    }
+
+    [Fact]
+    public void CometsDatLookup() {
+        File.WriteAllLines(Path.Combine(dir, "comets.dat"), new[] {
+            "Pons-Brooks (12P)".PadRight(43) + "21.1 4 2024 2460421.6 0.7807 0.9925 74.19 198.99 255.86",
+            "Borisov (C/2019 Q4)".PadRight(43) + "8.5 12 2019 2458826.0 2.0066 3.3565 44.05 209.12 308.15",
+        });
+
+        // A periodic comet is found under its number.
+        WriteObservation("12P           21.04.2024 20:00    6.94 6.34 6.05 5.87 5.76 5.69");
+        var (_, stdout, _) = Run("-i", "kp.txt", "-o", "out.txt", "-g", "comets.dat");
+        Assert.StartsWith(" Afp(10,20,30)=", stdout);
+
+        WriteObservation(Neowise + "6.94 6.34 6.05 5.87 5.76 5.69");
+        var (_, _, stderr) = Run("-i", "kp.txt", "-o", "out.txt", "-g", "comets.dat");
+        Assert.Contains("Could not find comet in comets.dat", stderr);
+        Assert.EndsWith("(calculated)", LastLine("out.txt"));
+
+        WriteObservation("C/2019 Q4     08.12.2019 04:00    6.94 6.34 6.05 5.87 5.76 5.69");
+        (_, _, stderr) = Run("-i", "kp.txt", "-o", "out.txt", "-g", "comets.dat");
+        Assert.Contains("Strong hyperbolic orbit", stderr);
+        Assert.EndsWith("(calculated)", LastLine("out.txt"));
+    }
 }

@@ -56,7 +56,8 @@ public class KphotTests {
 
         Assert.Equal(0, code);
         var lines = File.ReadAllLines(Path.Combine(dir, "out.txt"));
-        Assert.Equal(new[] { "earlier line" }, lines.Take(1));
+        Assert.Equal(2, lines.Length);
+        Assert.Equal("earlier line", lines[0]);
         var line = lines[1];
         Assert.StartsWith("   2020F3  2020 07 12.77  Z 08.0 MC 20.0R 5      ", line);
         Assert.InRange(double.Parse(line.Substring(49, 5), CultureInfo.InvariantCulture), 0.95, 1.05);

@@ -35,6 +35,7 @@ public class KphotTests {
         stdout.Trim().Substring("Afp(10,20,30)=".Length).Split(' ').Select(double.Parse).ToArray();
 
     const string Neowise = "C/2020 F3     12.07.2020 18:30    ";
+    const string ExampleMagnitudes = "6.94 6.34 6.05 5.87 5.76 5.69";
 
     [Fact]
     public void HelpScreensInEnglishAndGerman() {
@@ -66,7 +67,7 @@ public class KphotTests {
 
     [Fact]
     public void AfpFromGivenDistances() {
-        WriteObservation(Neowise + "6.94 6.34 6.05 5.87 5.76 5.69");
+        WriteObservation(Neowise + ExampleMagnitudes);
 
         var (code, stdout, _) = Run("-i", "kp.txt", "-o", "out.txt", "-D", "0.8", "-R", "0.6");
 
@@ -129,7 +130,7 @@ public class KphotTests {
     [Fact]
     public void AfpFromOrbitInCometsDat() {
         File.WriteAllText(Path.Combine(dir, "comets.dat"), "NEOWISE (C/2020 F3)".PadRight(43) + NeowiseElements + "\n");
-        WriteObservation(Neowise + "6.94 6.34 6.05 5.87 5.76 5.69");
+        WriteObservation(Neowise + ExampleMagnitudes);
 
         var (code, stdout, _) = Run("-i", "kp.txt", "-o", "out.txt", "-g", "comets.dat");
 
@@ -147,16 +148,16 @@ public class KphotTests {
         });
 
         // A periodic comet is found under its number.
-        WriteObservation("12P           21.04.2024 20:00    6.94 6.34 6.05 5.87 5.76 5.69");
+        WriteObservation("12P           21.04.2024 20:00    " + ExampleMagnitudes);
         var (_, stdout, _) = Run("-i", "kp.txt", "-o", "out.txt", "-g", "comets.dat");
         Assert.StartsWith(" Afp(10,20,30)=", stdout);
 
-        WriteObservation(Neowise + "6.94 6.34 6.05 5.87 5.76 5.69");
+        WriteObservation(Neowise + ExampleMagnitudes);
         var (_, _, stderr) = Run("-i", "kp.txt", "-o", "out.txt", "-g", "comets.dat");
         Assert.Contains("Could not find comet in comets.dat", stderr);
         Assert.EndsWith("(calculated)", LastLine("out.txt"));
 
-        WriteObservation("C/2019 Q4     08.12.2019 04:00    6.94 6.34 6.05 5.87 5.76 5.69");
+        WriteObservation("C/2019 Q4     08.12.2019 04:00    " + ExampleMagnitudes);
         (_, _, stderr) = Run("-i", "kp.txt", "-o", "out.txt", "-g", "comets.dat");
         Assert.Contains("Strong hyperbolic orbit", stderr);
         Assert.EndsWith("(calculated)", LastLine("out.txt"));

@@ -316,7 +316,7 @@ namespace kphot {
             // Input-Datei öffnen
             if (!File.Exists(input)) error("Missing input file. Helpscreen: -h");
             try {
-                DIndat = new StreamReader(input, System.Text.Encoding.Default);  // b/c of Ansi conversion to Windows
+                DIndat = new StreamReader(new MemoryStream(File.ReadAllBytes(input)), System.Text.Encoding.Default);  // b/c of Ansi conversion to Windows; read whole, so output may be input
             } catch {
                 error("Cannot open input file");
             }

@@ -88,6 +88,12 @@ public class KphotTests {
         Assert.Equal(0, code);
         Assert.Equal(new[] { "   2020F3  2020 07 12.77  Z 05.5 MC 30.5T 6       infi                     XYZ               (infinit.Apertur)" },
             File.ReadAllLines(Path.Combine(dir, "out.txt")));
+
+        // Without -o the lines are appended to the input itself, which is read before it grows.
+        File.WriteAllLines(Path.Combine(dir, "icq.txt"), Enumerable.Repeat(icq, 60));
+        (code, _, _) = Run("-8", "-i", "icq.txt");
+        Assert.Equal(0, code);
+        Assert.Equal(120, File.ReadAllLines(Path.Combine(dir, "icq.txt")).Length);
     }
 
     [Fact]

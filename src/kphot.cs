@@ -392,9 +392,8 @@ namespace kphot {
                 else if (komet.Length == 3) idstr = komet;
                 else idstr = "   " + komet;
 
-                // Pads the comet id: under 4 chars gets 8 spaces, otherwise the substring throws
-                // unless the id is 7 to 14 chars long.
-                if (idstr.Length < 4) idstr += "        "; else idstr += "       ".Substring(14 - idstr.Length);
+                // Pads the comet id to 11 chars (under 4 chars gets 8 spaces); one over 11 stays as it is.
+                if (idstr.Length < 4) idstr += "        "; else idstr = idstr.PadRight(11);
                 String year = build_ron.Substring(20, 4);
                 String month = build_ron.Substring(17, 2);
                 String day = build_ron.Substring(14, 2);

@@ -117,6 +117,11 @@ public class KphotTests {
 
         Assert.Equal(0, code);
         Assert.StartsWith(" 12        2024 04 21.83  Z 08.0 MC 30.5T 6      ", LastLine("kp.txt"));
+
+        // A longer designation is padded to the same 11 columns.
+        File.WriteAllText(Path.Combine(dir, "kp.txt"), "header\nP/2019 LD2    21.04.2024 20:00    9.37 8.78 8.50 8.33\n");
+        Run("-i", "kp.txt", "-m", "2", "-n", "4");
+        Assert.StartsWith("   2019LD2 2024 04 21.83  Z 08.0 ", LastLine("kp.txt"));
     }
 
     [Fact]

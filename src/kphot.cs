@@ -457,14 +457,14 @@ namespace kphot {
                             // mag fainter than m0.
                             eintest_m[i] = m0_try - 2.5 * Math.Log10(1.0 - Math.Exp(-t[i] / B));
                             ron_model += Math.Abs(eintest_m[i] - m[i]);
+                        }
 
-                            // große B sollen etwas bestraft werden...Gewichtung!
-                            if (B > 60) {
-                                double wichtung = (B / 60.0) - 1.0;
+                        // große B sollen etwas bestraft werden...Gewichtung!
+                        if (B > 60) {
+                            double wichtung = (B / 60.0) - 1.0;
 
-                                double faeller = 5.00;
-                                ron_model *= (1.0 + (wichtung * faeller / 100.0));
-                            }
+                            double faeller = 5.00;
+                            ron_model *= (1.0 + (wichtung * faeller / 100.0));
                         }
                         // Strict less-than keeps the first best pair found, so on ties the
                         // brighter m0 and smaller B earlier in the search win.

@@ -85,6 +85,7 @@ namespace kphot {
 
             i = 0;
             bool ok = false;
+            using (s)
             while (!s.EndOfStream) {
                 i++;
                 String line = s.ReadLine();

@@ -429,9 +429,8 @@ namespace kphot {
                     // (60*(i-4)); -n above 6 assumes this spacing.
                     if (i < 6) t[i] = 10 * (i + 1);
                     else t[i] = 60 * (i - 4);
-                    // paras must hold at least nr_values tokens; fewer throws
-                    // IndexOutOfRangeException instead of a clean error.
-                    isnumber = double.TryParse(paras[i], System.Globalization.NumberStyles.AllowDecimalPoint, MyC, out m[i]);
+                    // paras must hold at least nr_values tokens; a missing one counts as not a number.
+                    isnumber = i < paras.Length && double.TryParse(paras[i], System.Globalization.NumberStyles.AllowDecimalPoint, MyC, out m[i]);
                     if (!isnumber) error("Magnitudeis not a number: " + build_ron);
                 }
                 DIndat.Close();

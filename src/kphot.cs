@@ -297,15 +297,14 @@ namespace kphot {
             }
 
             if (option_ht.Contains("D")) {
-                // TryParse uses the current culture only as a validity check; the value actually
-                // used is parsed again with the invariant culture, where "." is the decimal point.
-                bool result = Double.TryParse(option_ht["D"].ToString(), out delta);
+                // Checked and parsed with the invariant culture, where "." is the decimal point.
+                bool result = Double.TryParse(option_ht["D"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out delta);
                 if (!result) error("Argument of  -D is not a number");
                 delta = Double.Parse(option_ht["D"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture);
             }
 
             if (option_ht.Contains("R")) {
-                bool result = Double.TryParse(option_ht["R"].ToString(), out r);
+                bool result = Double.TryParse(option_ht["R"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out r);
                 if (!result) error("Argument of  -R is not a number");
                 r = Double.Parse(option_ht["R"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture);
             }

@@ -232,7 +232,7 @@ namespace kphot {
             CultureInfo MyC = new CultureInfo("");
             MyC.NumberFormat.NumberDecimalSeparator = ".";
             String input = "kp.txt"; String output = "";
-            bool onetwo8order = false;
+            bool infinite_aperture_mode = false;
             String idstr = "";  // 14 char ICQ-id
             String idtel = "";  // observer
             String idtype = "";  // type of instrument
@@ -241,7 +241,7 @@ namespace kphot {
 
             int nr_values = 6;
             // Most important: which line in the observation has the data (-m n): lines to skip before it
-            int nr_line_clean_us = 7;
+            int nr_lines_skipped = 7;
 
             double delta = 0;
             double r = 0;
@@ -273,7 +273,7 @@ namespace kphot {
 
             if (option_ht.Contains("i")) input = option_ht["i"].ToString();
             if (option_ht.Contains("o")) output = option_ht["o"].ToString();
-            if (option_ht.Contains("8")) onetwo8order = true;
+            if (option_ht.Contains("8")) infinite_aperture_mode = true;
             if (option_ht.Contains("n")) {
                 bool result = int.TryParse(option_ht["n"].ToString(), out nr_values);
                 if (!result) error("Argument of  -n is not a number");
@@ -282,11 +282,11 @@ namespace kphot {
                 if (nr_values > 55) error("to many lines, maximum is 50");
             }
             if (option_ht.Contains("m")) {
-                bool result = int.TryParse(option_ht["m"].ToString(), out nr_line_clean_us);
+                bool result = int.TryParse(option_ht["m"].ToString(), out nr_lines_skipped);
                 if (!result) error("Argument of  -m is not a number");
-                // -m counts lines from 1, while nr_line_clean_us is the number of lines skipped
+                // -m counts lines from 1, while nr_lines_skipped is the number of lines skipped
                 // before the data line, so the default 7 means line 8.
-                nr_line_clean_us--;
+                nr_lines_skipped--;
             }
             if (option_ht.Contains("B")) {
                 apt_info = option_ht["B"].ToString();
@@ -323,7 +323,7 @@ namespace kphot {
 
             // Output-Datei öffnen
             if ("" == output) output = input; // output==input? OK (Default)
-            if (onetwo8order) {
+            if (infinite_aperture_mode) {
 
                 try {
                     DOutdat = new StreamWriter(output, true);  // =="append", can expect NTFS as target
@@ -366,7 +366,7 @@ namespace kphot {
 
             } else {
                 // Zeilen bis zur Messwertzeile überspringen
-                for (int i = 0; i < nr_line_clean_us; i++)
+                for (int i = 0; i < nr_lines_skipped; i++)
                     build_ron = DIndat.ReadLine();
                 build_ron = DIndat.ReadLine();
 

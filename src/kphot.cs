@@ -257,7 +257,7 @@ namespace kphot {
             double fitBest_B = 0;       // B at smallest error
 
             double m0_best = 0.0;       // m0 at smallest error
-            string build_ron = "";
+            string line = "";
 
             double m0_fitBest = 3000000000000000000000000000000000.0;  // smallest error of "fit", initial way to high
             double[] eintest_m = new double[60];  // magnitude in curve-fit
@@ -334,28 +334,28 @@ namespace kphot {
                 // Infinite-aperture mode: each line is rewritten, stopping at the first empty
                 // line; every line must reach 95 chars for the fixed column slices.
                 while (!DIndat.EndOfStream) {
-                    build_ron = DIndat.ReadLine();
-                    if (build_ron == null || build_ron == "") break;
-                    if (build_ron.Length < 95)
-                        error("Line too short: " + build_ron);
+                    line = DIndat.ReadLine();
+                    if (line == null || line == "") break;
+                    if (line.Length < 95)
+                        error("Line too short: " + line);
 
-                    idstr = build_ron.Substring(0, 26);  // Kennung: wird komplett in DOutdat rübergeschaufelt
-                    idtype = build_ron.Substring(33, 10);
-                    idtel = build_ron.Substring(75, 5);
+                    idstr = line.Substring(0, 26);  // Kennung: wird komplett in DOutdat rübergeschaufelt
+                    idtype = line.Substring(33, 10);
+                    idtel = line.Substring(75, 5);
 
                     idstr += "Z ";
                     String foo;
                     // Blanks in the magnitude column are replaced by zeros so a partly filled
                     // field still parses.
-                    String tmp = build_ron.Substring(28, 4); tmp = tmp.Replace(' ', '0'); foo = tmp;
+                    String tmp = line.Substring(28, 4); tmp = tmp.Replace(' ', '0'); foo = tmp;
                     double HelligkeitMag_m_V;
                     bool isnumber = Double.TryParse(foo, NumberStyles.AllowDecimalPoint, MyC, out HelligkeitMag_m_V);
-                    if (!isnumber) error("Magnitude is not a number: " + build_ron);
+                    if (!isnumber) error("Magnitude is not a number: " + line);
 
-                    String foo1 = build_ron.Substring(87, 5);
+                    String foo1 = line.Substring(87, 5);
                     double AnzeigeAperture_häsdaliesje;
                     isnumber = Double.TryParse(foo1, NumberStyles.AllowDecimalPoint, MyC, out AnzeigeAperture_häsdaliesje);
-                    if (!isnumber) error("Apertur is not a number: " + build_ron);
+                    if (!isnumber) error("Apertur is not a number: " + line);
 
                     DOutdat.WriteLine(idstr + HelligkeitMag_m_V.ToString("00.0", MyC) + " " + idtype + "       infi                     " + idtel + "             (infinit.Apertur)");
                 }
@@ -367,26 +367,26 @@ namespace kphot {
             } else {
                 // Zeilen bis zur Messwertzeile überspringen
                 for (int i = 0; i < nr_lines_skipped; i++)
-                    build_ron = DIndat.ReadLine();
-                build_ron = DIndat.ReadLine();
+                    line = DIndat.ReadLine();
+                line = DIndat.ReadLine();
 
                 // check for sanity
-                if (build_ron == null || build_ron == "") error("Empty line");
-                if (build_ron.Length < 30) error("Data line too short: " + build_ron);
+                if (line == null || line == "") error("Empty line");
+                if (line.Length < 30) error("Data line too short: " + line);
 
-                String fraction_ron = build_ron.Substring(0, 12);  // Kometenbezeichnung
+                String designation = line.Substring(0, 12);  // Kometenbezeichnung
                 String komet = "";
                 // Drops a leading C or P, a P in the first four places, spaces and slashes, so
                 // "C/2020 F3" becomes "2020F3" as key for comets.dat.
-                for (int i = 0; i < build_ron.Substring(0, 12).Length; i++)
-                    if (i == 0 && fraction_ron.Substring(i, 1).ToUpper() == "C") continue;
-                    else if (i == 0 && fraction_ron.Substring(i, 1).ToUpper() == "P") continue;
-                    else if (i == 1 && fraction_ron.Substring(i, 1).ToUpper() == "P") continue;
-                    else if (i == 2 && fraction_ron.Substring(i, 1).ToUpper() == "P") continue;
-                    else if (i == 3 && fraction_ron.Substring(i, 1).ToUpper() == "P") continue;
-                    else if (fraction_ron.Substring(i, 1) == " ") continue;
-                    else if (fraction_ron.Substring(i, 1) == "/") continue;
-                    else komet += fraction_ron.Substring(i, 1);
+                for (int i = 0; i < line.Substring(0, 12).Length; i++)
+                    if (i == 0 && designation.Substring(i, 1).ToUpper() == "C") continue;
+                    else if (i == 0 && designation.Substring(i, 1).ToUpper() == "P") continue;
+                    else if (i == 1 && designation.Substring(i, 1).ToUpper() == "P") continue;
+                    else if (i == 2 && designation.Substring(i, 1).ToUpper() == "P") continue;
+                    else if (i == 3 && designation.Substring(i, 1).ToUpper() == "P") continue;
+                    else if (designation.Substring(i, 1) == " ") continue;
+                    else if (designation.Substring(i, 1) == "/") continue;
+                    else komet += designation.Substring(i, 1);
                 if (komet.Length == 1) idstr = "  " + komet;
                 else if (komet.Length == 2) idstr = " " + komet;
                 else if (komet.Length == 3) idstr = komet;
@@ -394,11 +394,11 @@ namespace kphot {
 
                 // Pads the comet id to 11 chars (under 4 chars gets 8 spaces); one over 11 stays as it is.
                 if (idstr.Length < 4) idstr += "        "; else idstr = idstr.PadRight(11);
-                String year = build_ron.Substring(20, 4);
-                String month = build_ron.Substring(17, 2);
-                String day = build_ron.Substring(14, 2);
-                String out_hour = build_ron.Substring(25, 2);
-                String out_min = build_ron.Substring(28, 2);
+                String year = line.Substring(20, 4);
+                String month = line.Substring(17, 2);
+                String day = line.Substring(14, 2);
+                String hour = line.Substring(25, 2);
+                String minute = line.Substring(28, 2);
 
                 int year_nr, month_nr, hour_nr, min_nr;
                 double day_nr;
@@ -410,9 +410,9 @@ namespace kphot {
                 if (!isnumber) error("Month is not a number");
                 isnumber = double.TryParse(day, out day_nr);
                 if (!isnumber) error("Day is not a number");
-                isnumber = int.TryParse(out_hour, out hour_nr);
+                isnumber = int.TryParse(hour, out hour_nr);
                 if (!isnumber) error("Hour is not a number");
-                isnumber = int.TryParse(out_min, out min_nr);
+                isnumber = int.TryParse(minute, out min_nr);
                 if (!isnumber) error("Minute is not a number");
                 // Hour and minute become a day fraction: 18:00 adds 0.75, so day 12 becomes 12.75.
                 day_nr += (double)(hour_nr / 24.0) + (double)(min_nr / (60 * 24.0));
@@ -421,7 +421,7 @@ namespace kphot {
                 idtype = apt_typestr;
                 idtel = apt_info;
                 // Parser auf Zahlenwerte ansetzen
-                String[] paras = build_ron.Substring(34, (build_ron.Length - 34)).Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                String[] paras = line.Substring(34, (line.Length - 34)).Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
                 for (int i = 0; i < nr_values; i++) {
                     // Apertures are fixed: 10..60 for the first six values, then 120, 180, 240...
@@ -430,7 +430,7 @@ namespace kphot {
                     else t[i] = 60 * (i - 4);
                     // paras must hold at least nr_values tokens; a missing one counts as not a number.
                     isnumber = i < paras.Length && double.TryParse(paras[i], System.Globalization.NumberStyles.AllowDecimalPoint, MyC, out m[i]);
-                    if (!isnumber) error("Magnitudeis not a number: " + build_ron);
+                    if (!isnumber) error("Magnitudeis not a number: " + line);
                 }
                 DIndat.Close();
                 try {
@@ -471,10 +471,10 @@ namespace kphot {
                             m0_fitBest = ron_model / nr_values;
                             fitBest_B = B;
                             m0_best = m0_try;
-                            build_ron = "";
+                            line = "";
                             for (int i = 0; i < nr_values; i++)
                                 // Debug-Info, wird nicht ausgegeben
-                                build_ron += "Apertur, mth, mmess:" + i + " " + t[i] + " " + eintest_m[i] + " " + m[i] + "\n";
+                                line += "Apertur, mth, mmess:" + i + " " + t[i] + " " + eintest_m[i] + " " + m[i] + "\n";
                         }
                         B *= extent_by;
                     }

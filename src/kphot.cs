@@ -253,14 +253,14 @@ namespace kphot {
             double B = 2.0;             // start value of B
             double change_m0_by = 0.05; // how fine  is m0 searched?
             double extent_by = 1.05;    // how fine  is B increased so that a larger range is tested?
-            double ron_model = 0.0;     // summed deviation of the model
+            double model_deviation = 0.0; // summed deviation of the model
             double fitBest_B = 0;       // B at smallest error
 
             double m0_best = 0.0;       // m0 at smallest error
             string line = "";
 
-            double m0_fitBest = 3000000000000000000000000000000000.0;  // smallest error of "fit", initial way to high
-            double[] eintest_m = new double[60];  // magnitude in curve-fit
+            double fitBest_error = 3000000000000000000000000000000000.0;  // smallest error of "fit", initial way to high
+            double[] model_m = new double[60];  // magnitude in curve-fit
 
 
             StreamReader DIndat = null;
@@ -449,32 +449,32 @@ namespace kphot {
                     // The last B tried is 2.0 * 1.05^129 (about 1090), and B leaves this loop one
                     // step beyond it; the edge test after the search relies on that.
                     for (int k = 0; k < 130; k++) {
-                        ron_model = 0.0;
+                        model_deviation = 0.0;
                         for (int i = 0; i < nr_values; i++) {
                             // Model magnitude inside aperture t: m0 - 2.5*log10(1 - exp(-t/B)); it
                             // tends to m0 for t much larger than B, and for t = B it is about 0.5
                             // mag fainter than m0.
-                            eintest_m[i] = m0_try - 2.5 * Math.Log10(1.0 - Math.Exp(-t[i] / B));
-                            ron_model += Math.Abs(eintest_m[i] - m[i]);
+                            model_m[i] = m0_try - 2.5 * Math.Log10(1.0 - Math.Exp(-t[i] / B));
+                            model_deviation += Math.Abs(model_m[i] - m[i]);
                         }
 
                         // große B sollen etwas bestraft werden...Gewichtung!
                         if (B > 60) {
                             double wichtung = (B / 60.0) - 1.0;
 
-                            double faeller = 5.00;
-                            ron_model *= (1.0 + (wichtung * faeller / 100.0));
+                            double penalty_percent = 5.00;
+                            model_deviation *= (1.0 + (wichtung * penalty_percent / 100.0));
                         }
                         // Strict less-than keeps the first best pair found, so on ties the
                         // brighter m0 and smaller B earlier in the search win.
-                        if ((ron_model / nr_values) < m0_fitBest) {
-                            m0_fitBest = ron_model / nr_values;
+                        if ((model_deviation / nr_values) < fitBest_error) {
+                            fitBest_error = model_deviation / nr_values;
                             fitBest_B = B;
                             m0_best = m0_try;
                             line = "";
                             for (int i = 0; i < nr_values; i++)
                                 // Debug-Info, wird nicht ausgegeben
-                                line += "Apertur, mth, mmess:" + i + " " + t[i] + " " + eintest_m[i] + " " + m[i] + "\n";
+                                line += "Apertur, mth, mmess:" + i + " " + t[i] + " " + model_m[i] + " " + m[i] + "\n";
                         }
                         B *= extent_by;
                     }

@@ -344,17 +344,16 @@ namespace kphot {
                     idtel = line.Substring(75, 5);
 
                     idstr += "Z ";
-                    String foo;
                     // Blanks in the magnitude column are replaced by zeros so a partly filled
                     // field still parses.
-                    String tmp = line.Substring(28, 4); tmp = tmp.Replace(' ', '0'); foo = tmp;
+                    String magnitude_str = line.Substring(28, 4).Replace(' ', '0');
                     double HelligkeitMag_m_V;
-                    bool isnumber = Double.TryParse(foo, NumberStyles.AllowDecimalPoint, MyC, out HelligkeitMag_m_V);
+                    bool isnumber = Double.TryParse(magnitude_str, NumberStyles.AllowDecimalPoint, MyC, out HelligkeitMag_m_V);
                     if (!isnumber) error("Magnitude is not a number: " + line);
 
-                    String foo1 = line.Substring(87, 5);
-                    double AnzeigeAperture_häsdaliesje;
-                    isnumber = Double.TryParse(foo1, NumberStyles.AllowDecimalPoint, MyC, out AnzeigeAperture_häsdaliesje);
+                    String aperture_str = line.Substring(87, 5);
+                    double AnzeigeAperture;
+                    isnumber = Double.TryParse(aperture_str, NumberStyles.AllowDecimalPoint, MyC, out AnzeigeAperture);
                     if (!isnumber) error("Apertur is not a number: " + line);
 
                     DOutdat.WriteLine(idstr + HelligkeitMag_m_V.ToString("00.0", MyC) + " " + idtype + "       infi                     " + idtel + "             (infinit.Apertur)");

@@ -234,10 +234,10 @@ namespace kphot {
             String input = "kp.txt"; String output = "";
             bool infinite_aperture_mode = false;
             String idstr = "";  // 14 char ICQ-id
-            String idtel = "";  // observer
+            String idobserver = "";  // observer
             String idtype = "";  // type of instrument
-            String apt_info = "XYZ";
-            String apt_typestr = "MC 30.5T 6";
+            String observer = "XYZ";
+            String instrument_type = "MC 30.5T 6";
 
             int nr_values = 6;
             // Most important: which line in the observation has the data (-m n): lines to skip before it
@@ -289,11 +289,11 @@ namespace kphot {
                 nr_lines_skipped--;
             }
             if (option_ht.Contains("B")) {
-                apt_info = option_ht["B"].ToString();
+                observer = option_ht["B"].ToString();
             }
 
             if (option_ht.Contains("T")) {
-                apt_typestr = option_ht["T"].ToString();
+                instrument_type = option_ht["T"].ToString();
             }
 
             if (option_ht.Contains("D")) {
@@ -341,7 +341,7 @@ namespace kphot {
 
                     idstr = line.Substring(0, 26);  // Kennung: wird komplett in DOutdat rübergeschaufelt
                     idtype = line.Substring(33, 10);
-                    idtel = line.Substring(75, 5);
+                    idobserver = line.Substring(75, 5);
 
                     idstr += "Z ";
                     // Blanks in the magnitude column are replaced by zeros so a partly filled
@@ -356,7 +356,7 @@ namespace kphot {
                     isnumber = Double.TryParse(aperture_str, NumberStyles.AllowDecimalPoint, MyC, out AnzeigeAperture);
                     if (!isnumber) error("Apertur is not a number: " + line);
 
-                    DOutdat.WriteLine(idstr + HelligkeitMag_m_V.ToString("00.0", MyC) + " " + idtype + "       infi                     " + idtel + "             (infinit.Apertur)");
+                    DOutdat.WriteLine(idstr + HelligkeitMag_m_V.ToString("00.0", MyC) + " " + idtype + "       infi                     " + idobserver + "             (infinit.Apertur)");
                 }
 
                 // DOutdat is closed here and again after the branch; the second Close on a
@@ -417,8 +417,8 @@ namespace kphot {
                 day_nr += (double)(hour_nr / 24.0) + (double)(min_nr / (60 * 24.0));
 
                 idstr += year + " " + month + " " + day_nr.ToString("00.00", MyC) + "  ";
-                idtype = apt_typestr;
-                idtel = apt_info;
+                idtype = instrument_type;
+                idobserver = observer;
                 // Parser auf Zahlenwerte ansetzen
                 String[] paras = line.Substring(34, (line.Length - 34)).Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -484,11 +484,11 @@ namespace kphot {
                 // command line skip comets.dat entirely.
                 if (delta < 0.01 || r < 0.01) {
                     berechne_kometenort DLLlink = new berechne_kometenort();
-                    int stunn = DLLlink.lies_Bahnelemente(komet, comets_dat);
-                    if (-2 == stunn) warn("Could not find comet in comets.dat, cannot calculate Afp");
-                    if (-3 == stunn) warn("Strong hyperbolic orbit, cannot proceed with orbit calculation");
+                    int read_status = DLLlink.lies_Bahnelemente(komet, comets_dat);
+                    if (-2 == read_status) warn("Could not find comet in comets.dat, cannot calculate Afp");
+                    if (-3 == read_status) warn("Strong hyperbolic orbit, cannot proceed with orbit calculation");
 
-                    if (0 == stunn) {
+                    if (0 == read_status) {
                         DLLlink.ys = year_nr;
                         DLLlink.ms = month_nr;
                         // Only the whole day is passed, while hour and minute are set separately;
@@ -522,11 +522,11 @@ namespace kphot {
                 // B am Rand des Suchbereichs: kein Ergebnis
                 if (Math.Abs(fitBest_B - (B / extent_by)) < 0.01) {
                     warn("Range of apertures too small, no result for m1." + info);
-                    DOutdat.WriteLine(idstr + "Z      " + idtype + "                                " + idtel + info);
+                    DOutdat.WriteLine(idstr + "Z      " + idtype + "                                " + idobserver + info);
                 } else {
                     // Coma size written is 2*B/60, so B = 30 gives 01.00; the factor 60 matches
                     // the aperture spacing used above.
-                    DOutdat.WriteLine(idstr + "Z " + m0_best.ToString("00.0", MyC) + " " + idtype + "      " + (2.0 * fitBest_B / 60.0).ToString("00.00", MyC) + "                     " + idtel + info);
+                    DOutdat.WriteLine(idstr + "Z " + m0_best.ToString("00.0", MyC) + " " + idtype + "      " + (2.0 * fitBest_B / 60.0).ToString("00.00", MyC) + "                     " + idobserver + info);
                 }
             }
             DOutdat.Close();

@@ -72,10 +72,8 @@ namespace kphot {
             MyC.NumberFormat.NumberDecimalSeparator = ".";
             StreamReader s = null;
             int i;
-            StringBuilder meinSB;
 
-            bool result = File.Exists(fname);
-            if (!result) return -1;
+            if (!File.Exists(fname)) return -1;
 
             try {
                 s = new StreamReader(fname);
@@ -90,8 +88,6 @@ namespace kphot {
                 i++;
                 String line = s.ReadLine();
                 if (line.Length < 45) continue;
-                // Elements start at column 43; shorter designations would shift every field.
-                meinSB = new StringBuilder(line.Substring(0, 43)); // skip the sooo long designation-strings....
                 String content = "";
                 bool foundstart = false;
                 foreach (char c in line) {
@@ -108,6 +104,7 @@ namespace kphot {
                 // Every matching line is parsed, so the last matching line in the file wins.
                 if (content == komet) {
                     // stimmt, die Zeile ist es
+                    // Elements start at column 43; shorter designations would shift every field.
                     String matchOut = line.Substring(43, line.Length - 43);
                     String[] vector = matchOut.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                     bool isnumber = double.TryParse(vector[0], System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out Td);
@@ -377,7 +374,7 @@ namespace kphot {
                 String komet = "";
                 // Drops a leading C or P, a P in the first four places, spaces and slashes, so
                 // "C/2020 F3" becomes "2020F3" as key for comets.dat.
-                for (int i = 0; i < line.Substring(0, 12).Length; i++)
+                for (int i = 0; i < designation.Length; i++)
                     if (i == 0 && designation.Substring(i, 1).ToUpper() == "C") continue;
                     else if (i == 0 && designation.Substring(i, 1).ToUpper() == "P") continue;
                     else if (i == 1 && designation.Substring(i, 1).ToUpper() == "P") continue;
@@ -414,7 +411,7 @@ namespace kphot {
                 isnumber = int.TryParse(minute, out min_nr);
                 if (!isnumber) error("Minute is not a number");
                 // Hour and minute become a day fraction: 18:00 adds 0.75, so day 12 becomes 12.75.
-                day_nr += (double)(hour_nr / 24.0) + (double)(min_nr / (60 * 24.0));
+                day_nr += hour_nr / 24.0 + min_nr / (60 * 24.0);
 
                 idstr += year + " " + month + " " + day_nr.ToString("00.00", MyC) + "  ";
                 idtype = instrument_type;

@@ -127,7 +127,6 @@ namespace kphot {
                     ok = true;
                 }
             }
-            s.Close();
             if (!ok) return -2;
             if (e > 1.01) return -3;  // no distance calculation for strongly hyperbolic orbits
             // e between 1.0 and 1.01 is clipped to exactly 1.0 before it reaches the native

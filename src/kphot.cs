@@ -296,13 +296,11 @@ namespace kphot {
                 // Checked and parsed with the invariant culture, where "." is the decimal point.
                 bool result = Double.TryParse(option_ht["D"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out delta);
                 if (!result) error("Argument of  -D is not a number");
-                delta = Double.Parse(option_ht["D"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture);
             }
 
             if (option_ht.Contains("R")) {
                 bool result = Double.TryParse(option_ht["R"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out r);
                 if (!result) error("Argument of  -R is not a number");
-                r = Double.Parse(option_ht["R"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture);
             }
 
             if (option_ht.Contains("g")) {

@@ -385,8 +385,8 @@ namespace kphot {
                 else if (komet.Length == 3) idstr = komet;
                 else idstr = "   " + komet;
 
-                // Pads the comet id to 11 chars (under 4 chars gets 8 spaces); one over 11 stays as it is.
-                if (idstr.Length < 4) idstr += "        "; else idstr = idstr.PadRight(11);
+                // Pads the comet id (at least 3 chars) to 11 chars; one over 11 stays as it is.
+                idstr = idstr.PadRight(11);
                 String year = line.Substring(20, 4);
                 String month = line.Substring(17, 2);
                 String day = line.Substring(14, 2);
